@@ -159,12 +159,13 @@ namespace Bramezo.Trip.Xml.Install
 			int lineCount = 0;
 			string line;
 			RcsVariable variable;
-			// Lines before the first header go into this unnamed section, which is never added to
-			// m_content, so Save drops them.
+			// Lines before the first header go into this unnamed section, which Save writes first,
+			// with no header line.
 			Section currentSection = new Section("");
 
 			m_filename = rcsPath;
 			m_content = new List<Section>();
+			m_content.Add(currentSection);
 
 			if (!File.Exists(rcsPath))
 			{
@@ -399,9 +400,12 @@ namespace Bramezo.Trip.Xml.Install
 
 			public void Render(TextWriter w)
 			{
-				// The header line is written before its entries, and entries keep their read
-				// order.
-				w.WriteLine(name);
+				// The header line, where the section has one, is written before its entries, and
+				// entries keep their read order.
+				if (name.Length > 0)
+				{
+					w.WriteLine(name);
+				}
 				foreach (RcsEntry entry in m_content)
 				{
 					w.WriteLine(entry.Render());

@@ -23,17 +23,19 @@ namespace Bramezo.Trip.Xml.Install
 			{
 				return false;
 			}
-			Process p = Process.Start("REGSVR32", string.Format("/s \"{0}\"", path));
-			// REGSVR32 runs with /s so no dialog can block; after five seconds it is killed and
-			// the call reports failure.
-			if (!p.WaitForExit(5000))
+			using (Process p = Process.Start("REGSVR32", string.Format("/s \"{0}\"", path)))
 			{
-				p.Kill();
-				return false;
-			}
-			else if (p.ExitCode != 0)
-			{
-				return false;
+				// REGSVR32 runs with /s so no dialog can block; after five seconds it is killed and
+				// the call reports failure.
+				if (!p.WaitForExit(5000))
+				{
+					p.Kill();
+					return false;
+				}
+				else if (p.ExitCode != 0)
+				{
+					return false;
+				}
 			}
 			return true;
 		}
@@ -50,15 +52,17 @@ namespace Bramezo.Trip.Xml.Install
 				return false;
 			}
 			// The same quoting rule and timeout apply as in Register, with /u to unregister.
-			Process p = Process.Start("REGSVR32", string.Format("/s /u \"{0}\"", path));
-			if (!p.WaitForExit(5000))
+			using (Process p = Process.Start("REGSVR32", string.Format("/s /u \"{0}\"", path)))
 			{
-				p.Kill();
-				return false;
-			}
-			else if (p.ExitCode != 0)
-			{
-				return false;
+				if (!p.WaitForExit(5000))
+				{
+					p.Kill();
+					return false;
+				}
+				else if (p.ExitCode != 0)
+				{
+					return false;
+				}
 			}
 			return true;
 		}

@@ -45,7 +45,7 @@ namespace Bramezo.Trip.Xml.Install.Tests
 
 			string backupDir = System.IO.Path.GetDirectoryName(NewFile("x", ""));
 			rcs.SaveAndBackup(backupDir, true);
-			Assert.Equal("[Privileged]\nP=1\n# hello\n[NonPrivileged]\n#XML_LINK_DB=XML_LINK_DB\nOLD=2\nV=2 # note\nNEW=n\n", File.ReadAllText(file));
+			Assert.Equal("TOP=1\n[Privileged]\nP=1\n# hello\n[NonPrivileged]\n#XML_LINK_DB=XML_LINK_DB\nOLD=2\nV=2 # note\nNEW=n\n", File.ReadAllText(file));
 			string[] backups = Directory.GetFiles(backupDir, "tdbs.conf.backup-*");
 			Assert.Single(backups);
 			Assert.Equal(original, File.ReadAllText(backups[0]));
