@@ -54,6 +54,8 @@ namespace Bramezo.Trip.Xml.Install.Tests
 		{
 			string original = File.ReadAllText(m_conf);
 			NewActions(true).Install(new Hashtable());
+			// Checked before the second install, whose backup can take the same millisecond's name.
+			Assert.Contains(original, Array.ConvertAll(Directory.GetFiles(m_target, "tdbs.conf.backup-*"), File.ReadAllText));
 			NewActions(true).Install(new Hashtable());
 
 			TripRcs rcs = new TripRcs(m_conf);
@@ -68,7 +70,6 @@ namespace Bramezo.Trip.Xml.Install.Tests
 				rcs.ReadNonPrivilegedEntry("XML_SCHEMA"),
 				rcs.ReadNonPrivilegedEntry("XML_STRICT_VALIDATION"),
 				rcs.ReadNonPrivilegedEntry("XML_STRICT_SCHEMA") }));
-			Assert.Contains(original, Array.ConvertAll(Directory.GetFiles(m_target, "tdbs.conf.backup-*"), File.ReadAllText));
 			Assert.Single(SystemPath(), m_target + "\\bin");
 		}
 
