@@ -181,8 +181,7 @@ namespace Bramezo.Trip.Xml.Install
 			// removed.
 			for (int i = m_pathList.Count - 1; i >= 0; i--)
 			{
-				string tmp = (string)m_pathList[i];
-				if (tmp.Equals(pathElement, StringComparison.CurrentCultureIgnoreCase))
+				if (m_pathList[i].Equals(pathElement, StringComparison.CurrentCultureIgnoreCase))
 				{
 					m_pathList.RemoveAt(i);
 					removed = true;
