@@ -43,11 +43,11 @@ namespace Bramezo.Trip.Xml.Install
 				}
 				else
 				{
-					object tmpObj = key.GetValue("TDBS_HOME");
-					if (tmpObj != null)
+					object tdbsHome = key.GetValue("TDBS_HOME");
+					if (tdbsHome != null)
 					{
 						// For example, TDBS_HOME "D:\Tdbs" gives "D:\Tdbs\conf\tdbs.conf".
-						result = tmpObj.ToString() + "\\conf\\tdbs.conf";
+						result = tdbsHome.ToString() + "\\conf\\tdbs.conf";
 					}
 					else
 					{
@@ -177,10 +177,9 @@ namespace Bramezo.Trip.Xml.Install
 			foreach (string sline in File.ReadAllLines(rcsPath))
 			{
 				lineCount += 1;
-				line = sline;
 				// Trimming means indentation is lost on save and headers are matched after
 				// whitespace is stripped.
-				line = line.Trim();
+				line = sline.Trim();
 
 				if (line.StartsWith("["))
 				{
